@@ -709,10 +709,12 @@ internal static class C10GuiHost32
         try
         {
             int avail;
-            // This is a non-blocking peek at the bytes waiting in the pipe. Any failure reads as
-            // 0, so Drain simply waits for the next tick.
+            // This is a non-blocking peek at the bytes waiting in the pipe. The peek fails once the
+            // host has closed its end, which ends the loop; an exception reads as 0, so Drain
+            // simply waits for the next tick.
             if (PeekNamedPipe(p.SafePipeHandle.DangerousGetHandle(), IntPtr.Zero, 0, IntPtr.Zero, out avail, IntPtr.Zero))
                 return avail;
+            running = false;
         }
         catch { }
         return 0;

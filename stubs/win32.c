@@ -9,6 +9,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/ioctl.h>
+#include <sys/socket.h>
 #include <sys/syscall.h>
 #include <unistd.h>
 
@@ -117,10 +118,13 @@ unsigned GetCurrentThreadId(void)
     return (unsigned)ThreadId();
 }
 
-/* The helper's pipe handle is the Unix socket's file descriptor. */
+/* The helper's pipe handle is the Unix socket's file descriptor. As on Windows, the peek fails
+ * once the other end is closed and nothing is left to read. */
 int PeekNamedPipe(intptr_t pipe, void *buffer, int size, int *read, int *available, int *left)
 {
-    return ioctl((int)pipe, FIONREAD, available) == 0;
+    char c;
+    if (ioctl((int)pipe, FIONREAD, available) != 0) return 0;
+    return *available > 0 || recv((int)pipe, &c, 1, MSG_PEEK | MSG_DONTWAIT) != 0;
 }
 
 /* ---------- window table ---------- */

@@ -38,6 +38,7 @@ public class HelperTests
         Frame f = link.ReadFrame();
         Assert.True(f.Sequence > 0);
         Assert.Equal((480, 316), (f.Width, f.Height));
+        Assert.Equal(0, f.At(0, 0));   // the grey rows above the screen are cut, not just counted
         Assert.True(link.SawLog("SetWindowLong(" + Hex(link.Dialog) + ", -16, 0x56000000)"));
         Assert.True(link.SawLog("SetParent(" + Hex(link.Dialog) + ", "));
     }

@@ -73,9 +73,10 @@ static void Origin(intptr_t hwnd, int *x, int *y)
 
 static void Resize(Window *w, int width, int height)
 {
-    uint32_t *pixels = calloc((size_t)width * height, 4);
+    uint32_t *pixels;
     int y, row;
-    if (w->width == width && w->height == height) { free(pixels); return; }
+    if (w->pixels != NULL && w->width == width && w->height == height) return;
+    pixels = calloc((size_t)width * height, 4);
     row = (width < w->width ? width : w->width) * 4;
     for (y = 0; y < height && y < w->height; y++)
         memcpy(pixels + y * width, w->pixels + y * w->width, row);

@@ -20,7 +20,7 @@ internal static class Program
             {
                 string[] t = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (t.Length == 0) continue;
-                if ((t[0] == "elec" || t[0] == "temp"))
+                if (t[0] == "elec" || t[0] == "temp")
                     link.Send((byte)(t[0] == "elec" ? 2 : 3), t.Skip(1).Select(h => Convert.ToByte(h, 16)).ToArray());
                 else if (t[0] == "mouse" && t.Length == 4)
                     link.Mouse(int.Parse(t[1]), int.Parse(t[2]), int.Parse(t[3]));

@@ -98,8 +98,7 @@ public sealed class HelperLink : IDisposable
         return f;
     }
 
-    // Sends one frame, then waits until the helper has published two more pictures, so that a
-    // picture read now shows what the frame did.
+    // Sends one frame: command, 16-bit length low byte first, payload.
     public void Send(byte cmd, byte[] payload)
     {
         byte[] f = new byte[3 + payload.Length];
@@ -108,6 +107,9 @@ public sealed class HelperLink : IDisposable
         SendRaw(f);
     }
 
+    // Writes the bytes, then waits until the helper has published two more pictures: the second
+    // starts after the first, which came after the write, so a picture read now shows what the
+    // bytes did.
     public void SendRaw(byte[] bytes)
     {
         Pipe.Write(bytes, 0, bytes.Length);

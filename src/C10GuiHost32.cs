@@ -267,7 +267,7 @@ internal static class C10GuiHost32
                 // Set ZALTAVIO_C10GUI_VISIBLE=1 to show it topmost for diagnostics.
                 bool visibleDebug = Environment.GetEnvironmentVariable("ZALTAVIO_C10GUI_VISIBLE") == "1";
                 SetWindowPos(hostForm.Handle, visibleDebug ? HWND_TOPMOST : HWND_BOTTOM,
-                    0, 0, 0, 0, (visibleDebug ? SWP_NOACTIVATE : SWP_NOACTIVATE) | SWP_NOMOVE | SWP_NOSIZE);
+                    0, 0, 0, 0, SWP_NOACTIVATE | SWP_NOMOVE | SWP_NOSIZE);
                 // Cloaking hides the form from view while DWM keeps it composed, so PrintWindow
                 // can still capture it.
                 if (!visibleDebug) { int cloak = 1; int hrc = DwmSetWindowAttribute(hostForm.Handle, DWMWA_CLOAK, ref cloak, 4); Log("cloak hr=0x" + hrc.ToString("X8")); }
@@ -330,7 +330,7 @@ internal static class C10GuiHost32
             while (running)
             {
                 MSG m;
-                while (PeekMessage(out m, IntPtr.Zero, 0, 0, 1))
+                while (PeekMessage(out m, IntPtr.Zero, 0, 0, PM_REMOVE))
                 {
                     // WM_QUIT is dropped so that nothing the vendor DLL posts can end this loop.
                     // Shutdown happens only through the running flag.
@@ -417,10 +417,10 @@ internal static class C10GuiHost32
             DwmSetWindowAttribute(hwnd, DWMWA_CLOAK, ref cloak, 4);
             // This moves the window only: its size and z-order stay the same, and the frame is
             // recalculated.
-            SetWindowPos(hwnd, IntPtr.Zero, x, y, 0, 0, 0x0001 | 0x0004 | 0x0020); // keep size/z, reframe
+            SetWindowPos(hwnd, IntPtr.Zero, x, y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_FRAMECHANGED);
             // Raise to topmost, then drop back to non-topmost.
-            SetWindowPos(hwnd, HWND_TOPMOST, 0, 0, 0, 0, 0x0001 | 0x0002);
-            SetWindowPos(hwnd, new IntPtr(-2), 0, 0, 0, 0, 0x0001 | 0x0002);
+            SetWindowPos(hwnd, HWND_TOPMOST, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE);
+            SetWindowPos(hwnd, new IntPtr(-2), 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE);
             return true;
         }, IntPtr.Zero);
         // Handles that were destroyed or hidden are forgotten. A dialog shown again, or a reused
@@ -440,7 +440,7 @@ internal static class C10GuiHost32
         if (GetParent(hwnd) != host) SetParent(hwnd, host);
         // SWP_FRAMECHANGED makes the style edits above take effect without moving, resizing or
         // activating the window.
-        SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0010 | SWP_FRAMECHANGED | 0x0020);
+        SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED);
         if (!IsWindowVisible(hwnd)) ShowWindow(hwnd, SW_SHOWNA);
         if (nativeW > 0 && nativeH > 0)
         {
@@ -448,7 +448,7 @@ internal static class C10GuiHost32
             RECT cur;
             if (!GetWindowRect(hwnd, out cur) || cur.Right - cur.Left != nativeW || cur.Bottom - cur.Top != nativeH)
                 MoveWindow(hwnd, 0, 0, nativeW, nativeH, true);
-            else SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0004 | 0x0010);
+            else SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         }
     }
 

@@ -393,7 +393,6 @@ internal static class C10GuiHost32
             // in which they are visible.
             if (!IsWindowVisible(hwnd)) return true;   // revisit later
             seenPopups.Add(hwnd);
-            StringBuilder cls = new StringBuilder(64); GetClassName(hwnd, cls, 64);
             Log("popup " + Describe(hwnd));
             RECT wr;
             if (!GetWindowRect(hwnd, out wr)) return true;

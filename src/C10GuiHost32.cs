@@ -526,13 +526,12 @@ internal static class C10GuiHost32
     // LCD inset as fractions of a 536x382 dialog.
     private static void LcdInset(int dialogW, int dialogH, out int x, out int y, out int w, out int h)
     {
-        // Each factor is a pixel count divided by the 536x382 reference: 20/536, 10/382, 480/536
-        // and 320/382. A 536x382 dialog therefore gets the 20,10 480x320 inset, and other sizes
-        // scale in proportion, rounded.
-        x = (int)(dialogW * 0.03731343283582089 + 0.5);
-        y = (int)(dialogH * 0.02617801047120419 + 0.5);
-        w = (int)(dialogW * 0.8955223880597015 + 0.5);
-        h = (int)(dialogH * 0.837696335078534 + 0.5);
+        // A 536x382 dialog gets the 20,10 480x320 inset, and other sizes scale in proportion,
+        // rounded.
+        x = (int)(dialogW * (20.0 / 536) + 0.5);
+        y = (int)(dialogH * (10.0 / 382) + 0.5);
+        w = (int)(dialogW * (480.0 / 536) + 0.5);
+        h = (int)(dialogH * (320.0 / 382) + 0.5);
         if (x + w > dialogW) w = dialogW - x;
         if (y + h > dialogH) h = dialogH - y;
         // If the scaled inset is under 8 pixels on a side, the whole dialog is used instead.

@@ -574,14 +574,14 @@ internal static class C10GuiHost32
         IntPtr target = lcdChildHwnd != IntPtr.Zero ? lcdChildHwnd : c10Hwnd;
         RECT crect;
         if (!GetClientRect(target, out crect)) return;
-        int cw2 = crect.Right - crect.Left, ch2 = crect.Bottom - crect.Top;
-        if (cw2 < 8 || ch2 < 8) return;
+        int clientW = crect.Right - crect.Left, clientH = crect.Bottom - crect.Top;
+        if (clientW < 8 || clientH < 8) return;
         // The bitmap and raw buffer are reallocated only when the target's client size changes.
-        if (capBmp == null || capBmp.Width != cw2 || capBmp.Height != ch2)
+        if (capBmp == null || capBmp.Width != clientW || capBmp.Height != clientH)
         {
             if (capBmp != null) capBmp.Dispose();
-            capBmp = new Bitmap(cw2, ch2, PixelFormat.Format32bppRgb);
-            capBuf = new byte[cw2 * ch2 * 4];
+            capBmp = new Bitmap(clientW, clientH, PixelFormat.Format32bppRgb);
+            capBuf = new byte[clientW * clientH * 4];
         }
         // Try a full-content print first, then a plain one.
         using (Graphics g = Graphics.FromImage(capBmp))
@@ -595,17 +595,17 @@ internal static class C10GuiHost32
             g.ReleaseHdc(hdc);
         }
         // Extract client pixels (capBmp IS the target's client size now).
-        BitmapData bd = capBmp.LockBits(new Rectangle(0, 0, cw2, ch2),
+        BitmapData bd = capBmp.LockBits(new Rectangle(0, 0, clientW, clientH),
             ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
         try
         {
-            int rowBytes = cw2 * 4;
+            int rowBytes = clientW * 4;
             // GDI+ rows can be padded. The single bulk copy is used only when the stride equals
             // the packed row width.
             if (bd.Stride == rowBytes)
-                Marshal.Copy(bd.Scan0, capBuf, 0, rowBytes * ch2);
+                Marshal.Copy(bd.Scan0, capBuf, 0, rowBytes * clientH);
             else
-                for (int y = 0; y < ch2; y++)
+                for (int y = 0; y < clientH; y++)
                     Marshal.Copy(new IntPtr(bd.Scan0.ToInt64() + y * (long)bd.Stride),
                                  capBuf, y * rowBytes, rowBytes);
         }
@@ -617,8 +617,8 @@ internal static class C10GuiHost32
         int outW, outH, outBytes;
         if (target == lcdChildHwnd && lcdChildHwnd != IntPtr.Zero)
         {
-            outW = cw2; outH = ch2; outBytes = cw2 * ch2 * 4;
-            lcdW = cw2; lcdH = ch2;
+            outW = clientW; outH = clientH; outBytes = clientW * clientH * 4;
+            lcdW = clientW; lcdH = clientH;
             // On the native-child path the buffer must be exactly this size, so it is reallocated
             // whenever the size changes.
             if (capLcd == null || capLcd.Length != outBytes) capLcd = new byte[outBytes];
@@ -626,12 +626,12 @@ internal static class C10GuiHost32
         }
         else
         {
-            LcdInset(cw2, ch2, out lcdX, out lcdY, out lcdW, out lcdH);
+            LcdInset(clientW, clientH, out lcdX, out lcdY, out lcdW, out lcdH);
             int lcdBytes = lcdW * lcdH * 4;
             // The buffer only grows here, so it can be longer than lcdBytes. outBytes, not the
             // buffer length, limits what is published.
             if (capLcd == null || capLcd.Length < lcdBytes) capLcd = new byte[lcdBytes];
-            int capRow = cw2 * 4, lcdRow = lcdW * 4;
+            int capRow = clientW * 4, lcdRow = lcdW * 4;
             for (int y = 0; y < lcdH; y++)
                 Buffer.BlockCopy(capBuf, (lcdY + y) * capRow + lcdX * 4,
                                  capLcd, y * lcdRow, lcdRow);
@@ -816,15 +816,15 @@ internal static class C10GuiHost32
             return;
         lcdChildHwnd = IntPtr.Zero;
         int bestArea = 0;
-        EnumChildWindows(dlg, delegate(IntPtr h, IntPtr lp)
+        EnumChildWindows(dlg, delegate(IntPtr child, IntPtr lp)
         {
-            if (!IsWindowVisible(h)) return true;
-            RECT cr; if (!GetClientRect(h, out cr)) return true;
-            int w = cr.Right - cr.Left, hh = cr.Bottom - cr.Top;
+            if (!IsWindowVisible(child)) return true;
+            RECT cr; if (!GetClientRect(child, out cr)) return true;
+            int w = cr.Right - cr.Left, h = cr.Bottom - cr.Top;
             // Only children at least 200x200 count, and of those the largest area wins.
-            if (w < 200 || hh < 200) return true;   // not LCD-sized
-            int area = w * hh;
-            if (area > bestArea) { bestArea = area; lcdChildHwnd = h; }
+            if (w < 200 || h < 200) return true;   // not LCD-sized
+            int area = w * h;
+            if (area > bestArea) { bestArea = area; lcdChildHwnd = child; }
             return true;
         }, IntPtr.Zero);
         if (lcdChildHwnd != IntPtr.Zero)

@@ -140,7 +140,7 @@ internal static class C10GuiHost32
     private static int nativeW = 0, nativeH = 0;
     // LCD crop inside the captured image, set on every capture.
     private static int lcdX = 20, lcdY = 10, lcdW = 480, lcdH = 320;
-    // Dark rows skipped above the LCD content in the dialog fallback crop.
+    // Light rows skipped above the dark LCD screen in the dialog fallback crop.
     private static int lcdInnerY = 0;
     // When the DLL creates a native LCD child, capture it directly; otherwise
     // crop the whole dialog.
@@ -612,7 +612,7 @@ internal static class C10GuiHost32
         finally { capBmp.UnlockBits(bd); }
 
         // Native child: take its entire captured client. Dialog fallback:
-        // crop the LCD inset and drop the dark rows above its content.
+        // crop the LCD inset and drop the light rows above its dark screen.
         lcdX = 0; lcdY = 0; lcdInnerY = 0;
         int outW, outH, outBytes;
         if (target == lcdChildHwnd && lcdChildHwnd != IntPtr.Zero)
@@ -641,7 +641,7 @@ internal static class C10GuiHost32
             // always published.
             if (outH < 8) { lcdInnerY = 0; outH = lcdH; }
             outW = lcdW; outBytes = outW * outH * 4;
-            // This shifts the rows after the dark band up to offset 0 in place. BlockCopy handles
+            // This shifts the rows below the trimmed band up to offset 0 in place. BlockCopy handles
             // overlapping source and destination, so copying within one array is sound.
             if (lcdInnerY > 0) Buffer.BlockCopy(capLcd, lcdInnerY * lcdRow, capLcd, 0, outBytes);
         }
@@ -766,7 +766,7 @@ internal static class C10GuiHost32
         EnsureLcdChild(c10Hwnd);
         IntPtr target = lcdChildHwnd != IntPtr.Zero ? lcdChildHwnd : c10Hwnd;
         // The point arrives in the coordinates of the published image. Adding back the crop offset
-        // and the trimmed dark rows gives target-client coordinates. For example, with the dialog
+        // and the trimmed light rows gives target-client coordinates. For example, with the dialog
         // fallback, lcdX=20, lcdY=10 and lcdInnerY=4, the point (5, 5) becomes (25, 19).
         POINT p; p.X = x + lcdX; p.Y = y + lcdY + lcdInnerY;
         IntPtr lw = ChildWindowFromPointEx(target, p, CWP_SKIPINVISIBLE | CWP_SKIPDISABLED);

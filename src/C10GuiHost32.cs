@@ -391,7 +391,7 @@ internal static class C10GuiHost32
             if (hwnd == host || hwnd == c10Hwnd || seenPopups.Contains(hwnd)) return true;
             // Hidden windows are not added to the seen set, so they are handled on the first tick
             // in which they are visible.
-            if (!IsWindowVisible(hwnd)) return true;   // revisit later
+            if (!IsWindowVisible(hwnd)) return true;
             seenPopups.Add(hwnd);
             Log("popup " + Describe(hwnd));
             RECT wr;
@@ -555,7 +555,6 @@ internal static class C10GuiHost32
         if (!force && nowMs - lastCapMs < 33) return;
         lastCapMs = nowMs;
 
-        // If the dialog's size changed, move it back to the pinned size.
         RECT wr;
         if (GetWindowRect(c10Hwnd, out wr))
         {
@@ -583,7 +582,6 @@ internal static class C10GuiHost32
             capBmp = new Bitmap(clientW, clientH, PixelFormat.Format32bppRgb);
             capBuf = new byte[clientW * clientH * 4];
         }
-        // Try a full-content print first, then a plain one.
         using (Graphics g = Graphics.FromImage(capBmp))
         {
             g.Clear(Color.Black);
@@ -822,7 +820,7 @@ internal static class C10GuiHost32
             RECT cr; if (!GetClientRect(child, out cr)) return true;
             int w = cr.Right - cr.Left, h = cr.Bottom - cr.Top;
             // Only children at least 200x200 count, and of those the largest area wins.
-            if (w < 200 || h < 200) return true;   // not LCD-sized
+            if (w < 200 || h < 200) return true;
             int area = w * h;
             if (area > bestArea) { bestArea = area; lcdChildHwnd = child; }
             return true;

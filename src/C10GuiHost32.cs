@@ -639,7 +639,7 @@ internal static class C10GuiHost32
             // always published.
             if (outH < 8) { lcdInnerY = 0; outH = lcdH; }
             outW = lcdW; outBytes = outW * outH * 4;
-            // This shifts the rows below the trimmed band up to offset 0 in place. BlockCopy handles
+            // This shifts the rows below the trimmed band to offset 0 in place. BlockCopy handles
             // overlapping source and destination, so copying within one array is sound.
             if (lcdInnerY > 0) Buffer.BlockCopy(capLcd, lcdInnerY * lcdRow, capLcd, 0, outBytes);
         }
